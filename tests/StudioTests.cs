@@ -93,7 +93,7 @@ public class StudioTests {
                     var stream = client.GetStream(); stream.Read(new byte[4096], 0, 4096);
                     var bytes = Encoding.ASCII.GetBytes(reply); stream.Write(bytes, 0, bytes.Length);
                 }
-            } catch (SocketException) { }
+            } catch (Exception) { } // The listener was stopped.
         }) { IsBackground = true }.Start();
         return listener;
     }
@@ -200,24 +200,26 @@ public class StudioTests {
         studio.Close();
     }
 
+    // Opens the studio while another program holds port 8765, and tells the state it ends in.
+    string LaunchBeside(string reply) {
+        var listener = Occupy(reply);
+        try {
+            var studio = Installed();
+            Run(studio, "Ouvrir le studio");
+            var state = State(studio); studio.Close(); return state;
+        } finally { listener.Stop(); }
+    }
+
     [Fact]
-    public void RefusesAPortThatIsNotTheStudio() {
-        var listener = Occupy("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\n{}");
-        try {
-            var studio = Installed();
-            Run(studio, "Ouvrir le studio");
-            Assert.Equal("Le port du studio est utilisé par un autre programme.", State(studio));
-            Assert.DoesNotContain("Engine stand-in listening", Log());
-            studio.Close();
-        } finally { listener.Stop(); }
+    public void OpeningChecksWhatHoldsThePort() {
+        const string answer = "HTTP/1.1 200 OK\r\nContent-Length: {0}\r\nConnection: close\r\n\r\n{1}";
+        const string refused = "Le port du studio est utilisé par un autre programme.", failed = "Le moteur n’a pas démarré. Consultez le journal pour connaître la cause.";
+        Assert.Equal(refused, LaunchBeside(string.Format(answer, 2, "{}")));
+        Assert.DoesNotContain("Engine stand-in listening", Log());
+        // An engine that answers as the studio is reused: no second one starts, so none fails to.
+        Assert.DoesNotContain(LaunchBeside(string.Format(answer, 26, "{\"gpu\": \"AMD\", \"trial\": 3}")), new[] { refused, failed });
         // A program that takes the port without answering leaves the engine unable to start.
-        listener = Occupy(null);
-        try {
-            var studio = Installed();
-            Run(studio, "Ouvrir le studio");
-            Assert.Equal("Le moteur n’a pas démarré. Consultez le journal pour connaître la cause.", State(studio));
-            studio.Close();
-        } finally { listener.Stop(); }
+        Assert.Equal(failed, LaunchBeside(null));
     }
 
     [Fact]
