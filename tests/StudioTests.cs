@@ -16,6 +16,7 @@ public class StudioTests {
     static readonly string home = AppDomain.CurrentDomain.BaseDirectory;
     readonly string data = Path.Combine(Path.GetTempPath(), "useurgpu-" + Guid.NewGuid().ToString("N"));
     string runtime => Path.Combine(data, "runtime");
+    string model => Path.Combine(runtime, "huggingface", "model", "model.bin");
     string asked;
 
     static StudioTests() {
@@ -47,7 +48,7 @@ public class StudioTests {
 
     // Answers the next message box with the given button and keeps its caption in asked.
     void Answer(string button) {
-        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        asked = null; var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += delegate {
             var box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => !(form is Studio));
             if (box == null) return;
@@ -62,6 +63,16 @@ public class StudioTests {
         Until(() => !Find(form, "Annuler").Enabled);
     }
 
+    // A studio whose preparation has reached the model's download, which takes about three seconds.
+    static Studio AtStepFive() {
+        var studio = Open();
+        Click(studio, "Préparer le studio");
+        Until(() => State(studio).StartsWith("5 / 5"));
+        return studio;
+    }
+
+    void MarkReady() { File.WriteAllText(Path.Combine(runtime, "ready.txt"), "NVIDIA\n" + DateTime.UtcNow.ToString("o")); }
+
     Studio Prepare(string engine = "NVIDIA") {
         var studio = Open();
         var gpu = studio.Controls.OfType<ComboBox>().Single();
@@ -72,8 +83,7 @@ public class StudioTests {
 
     // A ready studio whose interpreter is the machine's python3, so that the engine starts at once.
     Studio Installed() {
-        Directory.CreateDirectory(runtime);
-        File.WriteAllText(Path.Combine(runtime, "ready.txt"), "NVIDIA\n" + DateTime.UtcNow.ToString("o"));
+        Directory.CreateDirectory(runtime); MarkReady();
         var python = Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator).Select(folder => Path.Combine(folder, "python3")).First(File.Exists);
         Environment.SetEnvironmentVariable("USEURGPU_PYTHON", python);
         return Open();
@@ -110,8 +120,7 @@ public class StudioTests {
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(data, "logs"), "session-*.log"));
         studio.Close();
         // ready.txt alone is not enough: the interpreter must be there too.
-        Directory.CreateDirectory(Path.Combine(runtime, "venv", "Scripts"));
-        File.WriteAllText(Path.Combine(runtime, "ready.txt"), "NVIDIA\n" + DateTime.UtcNow.ToString("o"));
+        Directory.CreateDirectory(Path.Combine(runtime, "venv", "Scripts")); MarkReady();
         studio = Open();
         Assert.Equal("Prêt à préparer votre studio.", State(studio));
         studio.Close();
@@ -178,14 +187,12 @@ public class StudioTests {
 
     [Fact]
     public void CancelsThePreparation() {
-        var studio = Open();
-        Click(studio, "Préparer le studio");
-        Until(() => State(studio).StartsWith("5 / 5"));
+        var studio = AtStepFive();
         Click(studio, "Annuler");
         Until(() => State(studio) == "Préparation annulée. Vous pourrez reprendre en cliquant sur Préparer.");
         Assert.False(File.Exists(Path.Combine(runtime, "ready.txt")));
         // The download was ended before it finished the model.
-        Assert.False(File.Exists(Path.Combine(runtime, "huggingface", "model", "model.bin")));
+        Assert.False(File.Exists(model));
         studio.Close();
     }
 
@@ -244,21 +251,19 @@ public class StudioTests {
         studio.Close();
         Assert.True(studio.IsDisposed);
         // No keeps the step running; Yes cancels it.
-        studio = Open();
-        Click(studio, "Préparer le studio");
-        Until(() => State(studio).StartsWith("5 / 5"));
+        studio = AtStepFive();
         Answer("No"); studio.Close();
         Assert.Equal("Quitter UseUrGPU", asked); Assert.False(studio.IsDisposed);
-        asked = null; Answer("Yes"); studio.Close();
+        Answer("Yes"); studio.Close();
         Assert.Equal("Quitter UseUrGPU", asked); Assert.True(studio.IsDisposed);
         // Left running, the download would have finished by now.
         Thread.Sleep(3500);
-        Assert.False(File.Exists(Path.Combine(runtime, "huggingface", "model", "model.bin")));
+        Assert.False(File.Exists(model));
         // Yes also ends the engine.
         studio = Installed();
         Click(studio, "Ouvrir le studio");
         Until(() => Log().Contains("Engine stand-in listening"));
-        asked = null; Answer("Yes"); studio.Close();
+        Answer("Yes"); studio.Close();
         Assert.Equal("Quitter UseUrGPU", asked); Assert.True(studio.IsDisposed);
         Until(() => !EngineListening());
     }
