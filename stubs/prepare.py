@@ -18,15 +18,16 @@ def probe():
     print("Computing checked on device: cpu (stand-in for the graphics card)")
 
 
-def digest(path):
-    with open(path, "rb") as file:
-        return hashlib.sha256(file.read()).hexdigest()
+def checks_out(model, expected):
+    """Whether the model's SHA-256 is the digest written beside it."""
+    with open(model, "rb") as file, open(expected) as digest:
+        return hashlib.sha256(file.read()).hexdigest() == digest.read().strip()
 
 
 def download():
     folder = os.path.join(os.environ["HF_HOME"], "model")
     model, expected = os.path.join(folder, "model.bin"), os.path.join(folder, "model.bin.sha256")
-    if os.path.exists(model) and os.path.exists(expected) and digest(model) == open(expected).read().strip():
+    if os.path.exists(model) and os.path.exists(expected) and checks_out(model, expected):
         print("Model already there and checked: " + model)
         return
     os.makedirs(folder, exist_ok=True)
@@ -41,7 +42,7 @@ def download():
     with open(expected, "w") as file:
         file.write(total.hexdigest() + "\n")
     os.replace(model + ".part", model)
-    if digest(model) != total.hexdigest():
+    if not checks_out(model, expected):
         sys.exit("Model check failed: SHA-256 mismatch")
     print("Model downloaded and checked: " + model)
 
