@@ -16,6 +16,7 @@ public class StudioTests {
     static readonly string home = AppDomain.CurrentDomain.BaseDirectory;
     readonly string data = Path.Combine(Path.GetTempPath(), "useurgpu-" + Guid.NewGuid().ToString("N"));
     string runtime => Path.Combine(data, "runtime");
+    string ready => Path.Combine(runtime, "ready.txt");
     string model => Path.Combine(runtime, "huggingface", "model", "model.bin");
     string asked;
 
@@ -71,7 +72,7 @@ public class StudioTests {
         return studio;
     }
 
-    void MarkReady() { File.WriteAllText(Path.Combine(runtime, "ready.txt"), "NVIDIA\n" + DateTime.UtcNow.ToString("o")); }
+    void MarkReady() { File.WriteAllText(ready, "NVIDIA\n" + DateTime.UtcNow.ToString("o")); }
 
     Studio Prepare(string engine = "NVIDIA") {
         var studio = Open();
@@ -148,9 +149,9 @@ public class StudioTests {
     public void PreparesTheStudio() {
         var studio = Prepare();
         Assert.Equal("Tout est prêt ! Cliquez sur « Ouvrir le studio ».", State(studio));
-        var ready = File.ReadAllText(Path.Combine(runtime, "ready.txt")).Split('\n');
-        Assert.Equal("NVIDIA", ready[0]);
-        Assert.Equal(DateTimeKind.Utc, DateTime.Parse(ready[1], null, System.Globalization.DateTimeStyles.RoundtripKind).Kind);
+        var marker = File.ReadAllText(ready).Split('\n');
+        Assert.Equal("NVIDIA", marker[0]);
+        Assert.Equal(DateTimeKind.Utc, DateTime.Parse(marker[1], null, System.Globalization.DateTimeStyles.RoundtripKind).Kind);
         Assert.Equal("torch==2.13.0+cu130\ntorchvision==0.28.0+cu130\n", File.ReadAllText(Path.Combine(runtime, "engine-constraints.txt")));
         Assert.True(File.Exists(Path.Combine(runtime, "venv", "Scripts", "python.exe")));
         var log = Log(); var steps = Enumerable.Range(1, 5).Select(step => log.IndexOf(step + " / 5 — ")).ToList();
@@ -172,7 +173,7 @@ public class StudioTests {
         var gpu = studio.Controls.OfType<ComboBox>().Single(); gpu.SelectedIndex = 0;
         Answer("OK"); Click(studio, "Vérifier / réparer");
         Assert.Equal("Choix du moteur", asked);
-        Assert.StartsWith("AMD\n", File.ReadAllText(Path.Combine(runtime, "ready.txt")));
+        Assert.StartsWith("AMD\n", File.ReadAllText(ready));
         studio.Close();
     }
 
@@ -181,7 +182,7 @@ public class StudioTests {
         Environment.SetEnvironmentVariable("USEURGPU_PYTHON", Path.Combine(data, "missing", "python.exe"));
         var studio = Prepare();
         Assert.StartsWith("Une étape n’a pas abouti (code 1).", State(studio));
-        Assert.False(File.Exists(Path.Combine(runtime, "ready.txt")));
+        Assert.False(File.Exists(ready));
         studio.Close();
     }
 
@@ -190,7 +191,7 @@ public class StudioTests {
         var studio = AtStepFive();
         Click(studio, "Annuler");
         Until(() => State(studio) == "Préparation annulée. Vous pourrez reprendre en cliquant sur Préparer.");
-        Assert.False(File.Exists(Path.Combine(runtime, "ready.txt")));
+        Assert.False(File.Exists(ready));
         // The download was ended before it finished the model.
         Assert.False(File.Exists(model));
         studio.Close();
