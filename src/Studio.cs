@@ -183,6 +183,8 @@ class Studio : Form {
             var info = new DriveInfo(Path.GetPathRoot(runtime));
             // 25 GiB is 26,843,545,600 bytes, checked on the drive that holds the runtime folder.
             if (info.AvailableFreeSpace < 25L * 1024 * 1024 * 1024) throw new Exception("Libérez environ 25 Go sur le disque avant de préparer le studio.");
+            // A repair drops the old marker first, so a run stopped midway leaves the runtime unready.
+            File.Delete(readyPath);
             var uv = Path.Combine(home, "tools", "uv.exe");
             SetState("1 / 5 — Préparation de Python…");
             await Run(uv, "python install " + PythonVersion + " --no-bin");

@@ -174,6 +174,12 @@ public class StudioTests {
         Answer("OK"); Click(studio, "Vérifier / réparer");
         Assert.Equal("Choix du moteur", asked);
         Assert.StartsWith("AMD\n", File.ReadAllText(ready));
+        // A repair stopped midway leaves the studio to prepare again.
+        gpu.SelectedIndex = 1; File.Delete(model);
+        Click(studio, "Vérifier / réparer"); Until(() => State(studio).StartsWith("5 / 5"));
+        Run(studio, "Annuler"); studio.Close();
+        studio = Open();
+        Assert.Equal("Prêt à préparer votre studio.", State(studio));
         studio.Close();
     }
 
