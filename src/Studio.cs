@@ -15,8 +15,8 @@ class Studio : Form {
     private const string TorchCuda = "+cu130";
     private const string TorchIndexAmd = "https://stable.repo.amd.com/rocm/whl-next/";
     private const string TorchIndexNvidia = "https://download.pytorch.org/whl/cu130";
-    private const string PytorchAmd = "--index-url https://stable.repo.amd.com/rocm/whl-next/ \"torch[device-all]==2.13.0+rocm10.0.0\" \"torchvision[device-all]==0.28.0+rocm10.0.0\"";
-    private const string PytorchNvidia = "--index-url https://download.pytorch.org/whl/cu130 torch==2.13.0+cu130 torchvision==0.28.0+cu130";
+    private const string PytorchAmd = "--index-url " + TorchIndexAmd + " \"torch[device-all]==" + TorchVersion + TorchRocm + "\" \"torchvision[device-all]==" + TorchvisionVersion + TorchRocm + "\"";
+    private const string PytorchNvidia = "--index-url " + TorchIndexNvidia + " torch==" + TorchVersion + TorchCuda + " torchvision==" + TorchvisionVersion + TorchCuda;
 
     private readonly string home = AppDomain.CurrentDomain.BaseDirectory;
     /// <summary>
