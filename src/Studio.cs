@@ -220,7 +220,7 @@ class Studio : Form {
     private async Task<string> Status() {
         return await Task.Run(delegate {
             try {
-                var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:8765/api/status");
+                var request = WebRequest.Create("http://127.0.0.1:8765/api/status");
                 // With no proxy, the loopback call is never routed through a system proxy. The
                 // short timeout keeps each poll brief.
                 request.Timeout = 1500; request.Proxy = null;
@@ -263,7 +263,7 @@ class Studio : Form {
     /// taskkill /T ends the whole process tree, since uv and python can start their own children.
     /// Only the current step's process is targeted; the Launch loop polls the flag itself.
     /// </summary>
-    private void Cancel() { cancelled = true; state.Text = "Annulation en cours…"; if (child != null) { try { using (var stop = Process.Start(new ProcessStartInfo("taskkill.exe", "/PID " + child.Id + " /T /F") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden })) { } } catch (Exception error) { Log(error.Message); } } }
+    private void Cancel() { cancelled = true; state.Text = "Annulation en cours…"; if (child != null) { try { using (Process.Start(new ProcessStartInfo("taskkill.exe", "/PID " + child.Id + " /T /F") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden })) { } } catch (Exception error) { Log(error.Message); } } }
 
     private void CloseStudio(object sender, FormClosingEventArgs e) {
         if (closing) return;
