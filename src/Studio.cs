@@ -276,5 +276,5 @@ class Studio : Form {
         // Marks that shutdown was accepted, so a later closing event passes straight through.
         closing = true;
     }
-    public static string Quote(string value) { return "\"" + value.Replace("\\", "\\").Replace("\"", "\\\"") + "\""; }
+    public static string Quote(string value) { return "\"" + value.Replace("\"", "\\\"") + "\""; }
 }
